@@ -672,6 +672,7 @@ namespace Configurator
                         this.SystemDisplayMessage(MessageType.Error, String.Format(Configurator.Messages.XmlTrunc, "Water_Tariff", temp.ToString()));
                         dec_success = false;
                     }
+                    else
                     // The cast from decimal drops any fraction left after scaling: 150.5 becomes
                     // 150.
                     this.ReadDisplayParams.WaterTariff = (UInt16)temp;
@@ -706,6 +707,7 @@ namespace Configurator
                         this.SystemDisplayMessage(MessageType.Error, String.Format(Configurator.Messages.XmlTrunc, "Waste_Tariff", temp.ToString()));
                         dec_success = false;
                     }
+                    else
                     // Same scaling and range as Water_Tariff.
                     this.ReadDisplayParams.WasteTariff = (UInt16)temp;
                 }
