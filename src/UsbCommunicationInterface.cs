@@ -100,10 +100,12 @@ namespace Configurator
         public void Close()
         {
             SerialPort closing = port;
-            // Clearing the field first tells the reader thread to stop.
+            // Clearing the field tells the reader thread to stop. It must have stopped before the
+            // port closes, or it would read whatever file takes the closed descriptor's number.
             port = null;
             if (closing != null)
             {
+                reader.Join();
                 closing.Close();
             }
         }
