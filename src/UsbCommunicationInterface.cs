@@ -23,7 +23,7 @@ namespace Configurator
         /// </summary>
         const int ReadTimeout = 100;
 
-        private SerialPort port;
+        private volatile SerialPort port;
         private Thread reader;
 
         /// <summary>
@@ -46,9 +46,10 @@ namespace Configurator
 
         public void Open(uint index)
         {
-            port = new SerialPort(GetDeviceNames()[index], BaudRate);
-            port.ReadTimeout = ReadTimeout;
-            port.Open();
+            SerialPort opening = new SerialPort(GetDeviceNames()[index], BaudRate);
+            opening.ReadTimeout = ReadTimeout;
+            opening.Open();
+            port = opening;
             // Mono never raises DataReceived, so the port is read on a thread of its own.
             reader = new Thread(ReadLines);
             reader.IsBackground = true;
