@@ -49,7 +49,7 @@ namespace Configurator.Tests
         [Fact]
         public void MetersPairFromFourToOneEachWithItsKeyFromTheKeyFile()
         {
-            KeyFileTests keys = new KeyFileTests();
+            using (KeyFileTests keys = new KeyFileTests())
             using (DongleStandIn dongle = new DongleStandIn(1234))
             using (FormDriver ui = new FormDriver())
             {
@@ -66,7 +66,6 @@ namespace Configurator.Tests
                 Assert.True(second > 0 && first > second, log);
                 Assert.DoesNotContain("pair: meter 3", log);
             }
-            keys.Dispose();
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Configurator.Tests
 {
-    public class StartTests
+    public class MainWindowTests
     {
         [Fact]
         public void MainWindowOpensWithItsLayoutAndTheDevicesFound()
