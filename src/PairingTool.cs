@@ -226,6 +226,7 @@ namespace Configurator
             DialogResult dialogResult = form.ShowDialog();
             // The value is written back even when the dialog is cancelled.
             value = textBox.Text;
+            form.Dispose();
             return dialogResult;
         }
 
@@ -236,6 +237,11 @@ namespace Configurator
         
         public CommissionState CommState = CommissionState.IDLE;
         public CommissionState FailState = CommissionState.IDLE;
+        /// <summary>
+        /// The receive thread advances CommState and the timer thread fails it, so both change it
+        /// under this lock.
+        /// </summary>
+        private readonly object CommStateLock = new object();
 
         private System.Timers.Timer CommissionRetryTimer = new System.Timers.Timer();
 
@@ -459,7 +465,16 @@ namespace Configurator
             n = xmlDoc.SelectSingleNode("//Data/Meter_Parameters/M-Bus_Manufacturer_ID/text()");
             if (n != null)
             {
-                this.ReadMbusParams.Manufacturer = GetMfrCode(n.Value.Trim());
+                // GetMfrCode packs letters only, and returns an empty string for any other length.
+                if (System.Text.RegularExpressions.Regex.IsMatch(n.Value.Trim(), @"^[A-Za-z]{3}$"))
+                {
+                    this.ReadMbusParams.Manufacturer = GetMfrCode(n.Value.Trim());
+                }
+                else
+                {
+                    this.SystemDisplayMessage(MessageType.Error, String.Format(Configurator.Messages.CfgFileError, "M-Bus_Manufacturer_ID"));
+                    b_success = false;
+                }
             }
             else
             {
@@ -482,7 +497,7 @@ namespace Configurator
                 {
                     this.txt_KeyFile.Enabled = false;
                     this.btn_KeyFile.Enabled = false;
-                    if (System.Text.RegularExpressions.Regex.IsMatch(n.Value.Trim(), @"[0-9A-Fa-f]{32}"))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(n.Value.Trim(), @"^[0-9A-Fa-f]{32}$"))
                     {
                         // The pair command reads characters 0 to 31 of this string as the 16 key
                         // bytes.
@@ -969,9 +984,10 @@ namespace Configurator
                 this.SystemDisplayMessage(MessageType.Error, Configurator.Messages.NotConnected);
                 return;
             }
-            else if ((this.txt_CfgFile.TextLength == 0) || (this.txt_Serial1.TextLength != 8) || (this.txt_Pin.TextLength == 0))
+            else if ((this.txt_CfgFile.TextLength == 0) || (this.txt_Serial1.TextLength != 8) || !Int16.TryParse(this.txt_Pin.Text, out _))
             {
-                // Serial 1, the PIN and a loaded config file are all required.
+                // Serial 1, a PIN that Convert.ToInt16 takes and a loaded config file are all
+                // required.
                 this.SystemDisplayMessage(MessageType.Error, Configurator.Messages.InputsMissing);
                 return;
             }
@@ -1223,8 +1239,13 @@ namespace Configurator
 
                         if (pin_code_valid)
                         {
-                            // logical next step if sync response is received
-                            this.CommState += 1;
+                            // logical next step if sync response is received. A reply that comes
+                            // after SUCCESS or FAILURE leaves the state as it is.
+                            lock (this.CommStateLock)
+                            {
+                                if (this.CommState < CommissionState.SUCCESS)
+                                    this.CommState += 1;
+                            }
                             // Once the step advances, the remaining lines of this batch are
                             // ignored. The next timer tick sends the new state, and advancing past
                             // PAIR1 reaches SUCCESS there.
@@ -1247,12 +1268,15 @@ namespace Configurator
             // the count already at 0. A session therefore gets 10 resends after the first send and
             // fails on the 11th tick. The count is set only when commissioning starts, so all
             // steps share it. Every tick uses one, including ticks that only skip an absent meter.
-            if (this.CommissionRetriesRemaining-- == 0)
+            lock (this.CommStateLock)
             {
-                // FailState keeps the step that ran out, because CommState is overwritten with
-                // FAILURE.
-                this.FailState = this.CommState;
-                this.CommState = CommissionState.FAILURE;
+                if (this.CommissionRetriesRemaining-- == 0)
+                {
+                    // FailState keeps the step that ran out, because CommState is overwritten with
+                    // FAILURE.
+                    this.FailState = this.CommState;
+                    this.CommState = CommissionState.FAILURE;
+                }
             }
             CommissionRetryTimer.Start();
             sendCommissioning();

@@ -104,6 +104,10 @@ namespace Configurator.Tests
                 Assert.Contains(Messages.InputsMissing, ui.Output);
 
                 ui.Call("LoadConfigFile", ConfigFileTests.Changed(config, "M-Bus_AES_Key", KeyFileTests.Key1));
+                ui.Type("txt_Pin", "12a4");
+                ui.Click("btn_Commission");
+                Assert.Contains(Messages.InputsMissing, ui.Output);
+
                 Enter(ui, "1234", "12345678", "87654321", "12345678");
                 ui.Click("btn_Commission");
                 Assert.Contains(Messages.MeterDuplicate, ui.Output);

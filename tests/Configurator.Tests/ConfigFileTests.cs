@@ -60,6 +60,8 @@ namespace Configurator.Tests
         [InlineData("Display_Language", "French", "CfgFileError", "Display_Language")]
         [InlineData("Display_Occupants", "7", "CfgFileError", "Display_Occupants")]
         [InlineData("Water_Tariff", "6.5536", "XmlTrunc", "Water_Tariff", "65536.0000")]
+        [InlineData("Waste_Tariff", "-0.01", "XmlTrunc", "Waste_Tariff", "-100.00")]
+        [InlineData("M-Bus_AES_Key", "0x00112233445566778899aabbccddeeff", "CfgFileError", "M-Bus_AES_Key")]
         [InlineData("Display_Monthly_Budget", "9.99", "BudgetError")]
         public void AFaultIsReportedInRedAndLeavesCommissionDisabled(string setting, string value, string message, params object[] args)
         {
