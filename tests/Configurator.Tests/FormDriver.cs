@@ -148,6 +148,11 @@ namespace Configurator.Tests
             }
             Form.Close();
             Form.Dispose();
+            // The window's fonts are finalized here, while this thread is idle: libgdiplus has
+            // been seen to free a font twice when the finalizer thread deletes one while this
+            // thread is drawing.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
     }
 }
