@@ -155,15 +155,9 @@ namespace Configurator
         }
 
         /// <summary>
-        /// This is the timer interval in milliseconds between sends. InputBox also uses it as a
-        /// minimum width in pixels, so changing it resizes that dialog.
+        /// This is the timer interval in milliseconds between sends.
         /// </summary>
         const int CommissionRetryTimeout = 300;
-        /// <summary>
-        /// Besides the retry count, this value is the first bit shift in GetMfrCode, the KRN
-        /// monthly budget multiplier and a pixel margin in InputBox. Changing it changes the
-        /// manufacturer code and the budget that are sent, not only the number of retries.
-        /// </summary>
         const int CommissionRetryCount = 10;
 
         /// <summary>
@@ -215,7 +209,7 @@ namespace Configurator
             form.Controls.AddRange(new Control[] { label, textBox, buttonOk, buttonCancel });
             // The width is at least 300 pixels and is widened to leave 10 pixels past a long
             // prompt label.
-            form.ClientSize = new Size(Math.Max(CommissionRetryTimeout, label.Right + CommissionRetryCount), form.ClientSize.Height);
+            form.ClientSize = new Size(Math.Max(300, label.Right + 10), form.ClientSize.Height);
             form.FormBorderStyle = FormBorderStyle.FixedDialog;
             form.StartPosition = FormStartPosition.CenterScreen;
             form.MinimizeBox = false;
@@ -283,7 +277,7 @@ namespace Configurator
             string mfr_bytes = String.Empty;
             Byte temp;
             // The shift starts at 10 so that three 5-bit letters fill bits 14 to 0.
-            Byte shifter = CommissionRetryCount;
+            Byte shifter = 10;
             int mfr_code = 0;
 
             // Each letter maps to 1 to 26 (A or a = 1) and takes 5 bits, shifted by 10, 5 and then
@@ -805,7 +799,7 @@ namespace Configurator
                     else if (this.ReadDisplayParams.Currency == DisplayCurr.KRN)
                     {
                         // KRN budgets are scaled by 10 into tenths, not by 100.
-                        temp *= CommissionRetryCount;
+                        temp *= 10;
                     }
                     else
                     {
