@@ -866,21 +866,20 @@ namespace Configurator
                 // loads nothing.
                 if (Configurator.PairingTool.InputBox(Configurator.Messages.KemEncryptedTitle, Configurator.Messages.KemEncrypted, ref password) == DialogResult.OK)
                 {
-                    Boolean b_newfile;
+                    Boolean b_loadedBefore;
 
                     foreach (string filename in myDialog.FileNames)
                     {
-                        // b_newfile is set when the path is already in LoadedFileNames, and such
-                        // files are skipped.
-                        b_newfile = false;
+                        // A path already in LoadedFileNames is skipped.
+                        b_loadedBefore = false;
                         foreach (string prevname in LoadedFileNames)
                     {
                             if (prevname == filename)
                             {
-                                b_newfile = true;
+                                b_loadedBefore = true;
                             }
                         }
-                        if (!b_newfile)
+                        if (!b_loadedBefore)
                         {
                         // The name is listed even if the decryption below fails.
                         this.txt_KeyFile.Text += filename.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last<string>() + ";";
@@ -1470,19 +1469,17 @@ namespace Configurator
                     // Devices are listed into a separate combo box, so the visible list and its
                     // selection stay untouched while connected.
                     ComboBox temp_cbo = new ComboBox();
-                    Boolean b_PresentAndConnected = true;
+                    Boolean b_DeviceRemoved = true;
                     comm.SetDeviceNames(temp_cbo);
                     foreach (string temp_dev in temp_cbo.Items)
                     {
                         if (temp_dev == connectedDeviceName)
                         {
-                            // b_PresentAndConnected ends true only when the connected device is
-                            // missing from the fresh list. That is the case in which the port is
-                            // closed.
-                            b_PresentAndConnected = false;
+                            // The connected device is still listed, so its port stays open.
+                            b_DeviceRemoved = false;
                         }
                     }
-                    if (b_PresentAndConnected)
+                    if (b_DeviceRemoved)
                     {
                         // release resources
                         this.btn_Connect.Text = "Connect";
