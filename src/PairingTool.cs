@@ -272,8 +272,6 @@ namespace Configurator
         /// <returns>String of hex numbers</returns>
         private string GetMfrCode(string code)
         {
-            System.Text.Encoding ASCII = System.Text.Encoding.ASCII;
-
             string mfr_bytes = String.Empty;
             Byte temp;
             // The shift starts at 10 so that three 5-bit letters fill bits 14 to 0.
@@ -284,7 +282,7 @@ namespace Configurator
             // 0. "ABC" gives 1<<10 | 2<<5 | 3 = 0x0443. Any other length returns an empty string.
             if (code.Length == 3)
             {
-                Byte[] mfr_letters = ASCII.GetBytes(code);
+                Byte[] mfr_letters = Encoding.ASCII.GetBytes(code);
                 foreach (Byte letter in mfr_letters)
                 {
                     temp = letter;
@@ -785,7 +783,7 @@ namespace Configurator
                         {
                             // A budget below the monthly standing charge would go negative once
                             // the charge is deducted, so it is rejected.
-                            this.SystemDisplayMessage(MessageType.Error, String.Format(Configurator.Messages.BudgetError));
+                            this.SystemDisplayMessage(MessageType.Error, Configurator.Messages.BudgetError);
                             b_success = false;
                         }
                         else
@@ -882,7 +880,7 @@ namespace Configurator
                         if (!b_loadedBefore)
                         {
                         // The name is listed even if the decryption below fails.
-                        this.txt_KeyFile.Text += filename.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last<string>() + ";";
+                        this.txt_KeyFile.Text += filename.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last() + ";";
                         try
                         {
                                 KemFileContent.Add(kemDecrypter.GetKemFileContent(password, filename, progress));
@@ -894,7 +892,7 @@ namespace Configurator
                         catch
                         {
                             this.SystemDisplayMessage(MessageType.Error, String.Format(Configurator.Messages.KemError,
-                                filename.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last<string>()));
+                                filename.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries).Last()));
                         }
                     }
                     }
@@ -1020,7 +1018,7 @@ namespace Configurator
                     }
                     // Each serial is compared with the whole array, so any repeated serial stops
                     // commissioning.
-                    if (Meters.Count<string>(p => p == meter) > 1)
+                    if (Meters.Count(p => p == meter) > 1)
                     {
                         this.SystemDisplayMessage(MessageType.Error, Configurator.Messages.MeterDuplicate);
                         return;
